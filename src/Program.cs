@@ -250,19 +250,27 @@ namespace SolviTix
                     Directory.CreateDirectory(dir);
                 }
 
-                using (var stream = await response.Content.ReadAsStreamAsync().ConfigureAwait(false))
-                using (var fs = new FileStream(
-                           fullPath,
-                           FileMode.Create,
-                           FileAccess.Write,
-                           FileShare.None,
-                           bufferSize: 64 * 1024,
-                           useAsync: true))
+                try
                 {
-                    // An exception here (disk full, connection dropped mid-body) escapes without
-                    // calling onFailure, faults this task and makes Task.WhenAll throw, so Main
-                    // returns 99 rather than 2.
-                    await stream.CopyToAsync(fs).ConfigureAwait(false);
+                    using (var stream = await response.Content.ReadAsStreamAsync().ConfigureAwait(false))
+                    using (var fs = new FileStream(
+                               fullPath,
+                               FileMode.Create,
+                               FileAccess.Write,
+                               FileShare.None,
+                               bufferSize: 64 * 1024,
+                               useAsync: true))
+                    {
+                        await stream.CopyToAsync(fs).ConfigureAwait(false);
+                    }
+                }
+                catch (Exception ex)
+                {
+                    // 본문 도중 끊김, 디스크 부족 등도 실패 하나로 셉니다.
+                    Console.Error.WriteLine($"[ERROR] 다운로드 실패: {item.Path} ({ex.Message})");
+                    response.Dispose();
+                    onFailure();
+                    return;
                 }
 
                 response.Dispose();
