@@ -245,13 +245,15 @@ namespace SolviTix
                 // 일단 baseDirectory 아래에 그대로 저장 (경로 조각은 항상 베이스 폴더)
                 string fullPath = Path.Combine(baseDirectory, item.Path);
                 string? dir = Path.GetDirectoryName(fullPath);
-                if (!string.IsNullOrEmpty(dir))
-                {
-                    Directory.CreateDirectory(dir);
-                }
+                bool created = false;
 
                 try
                 {
+                    if (!string.IsNullOrEmpty(dir))
+                    {
+                        Directory.CreateDirectory(dir);
+                    }
+
                     using (var stream = await response.Content.ReadAsStreamAsync().ConfigureAwait(false))
                     using (var fs = new FileStream(
                                fullPath,
@@ -261,14 +263,20 @@ namespace SolviTix
                                bufferSize: 64 * 1024,
                                useAsync: true))
                     {
+                        created = true;
                         await stream.CopyToAsync(fs).ConfigureAwait(false);
                     }
                 }
                 catch (Exception ex)
                 {
-                    // 본문 도중 끊김, 디스크 부족 등도 실패 하나로 셉니다.
+                    // 본문 도중 끊김, 디스크 부족 등도 실패 하나로 세고, 쓰다 만 파일은 지웁니다.
                     Console.Error.WriteLine($"[ERROR] 다운로드 실패: {item.Path} ({ex.Message})");
                     response.Dispose();
+                    if (created)
+                    {
+                        File.Delete(fullPath);
+                    }
+
                     onFailure();
                     return;
                 }

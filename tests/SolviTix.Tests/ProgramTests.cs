@@ -67,7 +67,7 @@ namespace SolviTix.Tests
 
         /// <summary>
         /// Runs Main into a fresh base folder, checks the exit code and that each expected URL's
-        /// file holds exactly the bytes the server sends for it.
+        /// file holds exactly the bytes the server sends for it, and that no other file is left.
         /// </summary>
         private static async Task RunAndCheck(string mode, int expectedExitCode, List<string> arrivedUrls)
         {
@@ -80,6 +80,8 @@ namespace SolviTix.Tests
                     var uri = new Uri(url);
                     Assert.Equal(Body(uri.AbsolutePath), File.ReadAllBytes(Path.Combine(baseDirectory, Path.GetFileName(uri.LocalPath))));
                 }
+
+                Assert.Equal(arrivedUrls.Count, Directory.GetFiles(baseDirectory).Length);
             }
             finally
             {
