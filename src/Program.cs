@@ -162,7 +162,6 @@ namespace SolviTix
                             // Indexes are 1-based and fixed per item before any task runs, so the
                             // "(n/total)" label reflects list order, not completion order.
                             index++;
-                            int currentIndex = index;
 
                             // All tasks start immediately; the semaphore, not this loop, limits
                             // how many download at the same time.
@@ -171,7 +170,7 @@ namespace SolviTix
                                 semaphore,
                                 baseDirectory,
                                 item,
-                                currentIndex,
+                                index,
                                 total,
                                 () => Interlocked.Increment(ref failureCount)
                             ));
